@@ -105,7 +105,7 @@ namespace EntityStates.Headstompers
 {
     public class HeadstompersFall : EntityState
     {
-        public static float minimumDamageCoefficient = 10f, maximumDamageCoefficient = 100f, blastRadius = 10f;
+        public static float minimumDamageCoefficient = 1f, maximumDamageCoefficient = 3f, blastRadius = 10f;
         public CharacterBody body => characterBody;
         public void DoStompExplosionAuthority() => On.EntityStates.Headstompers.HeadstompersFall.doStompExplosionAuthority.Call(this);
     }
