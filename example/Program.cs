@@ -16,7 +16,8 @@ Console.WriteLine($"Config file: {plugin.Config.ConfigFilePath}");
 NetworkServer.active = true;
 var run = new GameObject("Run").AddComponent<Run>();
 run.gameObject.AddComponent<RunArtifactManager>().SetArtifactEnabledServer(Main.SaxtonHale, true);
-for (int i = 1; i <= (args.Length > 0 ? int.Parse(args[0]) : 3); i++)
+int players = args.Length > 0 ? int.Parse(args[0]) : 3;
+for (int i = 1; i <= players; i++)
 {
     var master = new GameObject($"Player {i}").AddComponent<CharacterMaster>();
     master.teamIndex = TeamIndex.Player;
@@ -25,7 +26,8 @@ for (int i = 1; i <= (args.Length > 0 ? int.Parse(args[0]) : 3); i++)
 }
 
 var choices = new WeightedSelection<SceneDef>();
-choices.AddChoice(SceneCatalog.GetSceneDefFromSceneName("golemplains"), 1f);
+// The game offers the run's last stage, where the boss waits.
+choices.AddChoice(SceneCatalog.GetSceneDefFromSceneName("moon"), 1f);
 run.PickNextStageScene(choices);
 SceneManager.LoadScene(run.nextStageScene.cachedName);
 Console.WriteLine($"Stage: {run.nextStageScene.cachedName}");

@@ -45,7 +45,7 @@ namespace R2API.Utils
 namespace R2API.Networking
 {
     [Flags]
-    public enum NetworkDestination : byte { Clients = 1, Server = 2 }
+    public enum NetworkDestination : byte { Clients = 1 }
 
     public static class NetworkingAPI
     {
@@ -90,7 +90,7 @@ namespace R2API.Networking.Interfaces
         public static void Send(this INetMessage message, NetworkDestination destination)
         {
             int id = NetworkingAPI.IdOf(message);
-            if (!NetworkServer.active || (destination & NetworkDestination.Clients) == 0 || id < 0) return;
+            if (!NetworkServer.active || id < 0) return;
             var writer = new NetworkWriter();
             writer.Write(id);
             message.Serialize(writer);

@@ -20,8 +20,6 @@ namespace UnityEngine
 
         public int GetInstanceID() => id;
 
-        public override string ToString() => name;
-
         public static implicit operator bool(Object exists) => !ReferenceEquals(exists, null) && !exists.destroyed;
 
         public static void Destroy(Object obj)
@@ -161,7 +159,6 @@ namespace UnityEngine
             From(vector.Num - planeNormal.Num * (N.Vector3.Dot(vector.Num, planeNormal.Num) / planeNormal.Num.LengthSquared()));
 
         public static float Distance(Vector3 a, Vector3 b) => N.Vector3.Distance(a.Num, b.Num);
-        public override string ToString() => $"({x}, {y}, {z})";
     }
 
     public struct Quaternion

@@ -104,7 +104,7 @@ namespace SaxtonHale.Tests
             finally { setting.Value = old; }
         }
 
-        public static void AssertNear(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 1e-4f, $"{expected} != {actual}");
+        public static void AssertNear(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 1e-4f);
 
         /// <summary>A client that is not the server, connected for the duration of the call.</summary>
         public static NetworkConnection Client(System.Action send)
