@@ -13,10 +13,10 @@ using UnityEngine.Networking;
 namespace RoR2
 {
     public enum ArtifactIndex { None = -1 }
-    public enum ItemIndex { None = -1 }
+    public enum ItemIndex { }
     public enum EquipmentIndex { None = -1 }
-    public enum BuffIndex { None = -1 }
-    public enum GameEndingIndex { None = -1 }
+    public enum BuffIndex { }
+    public enum GameEndingIndex { }
     public enum TeamIndex { None = -1, Neutral, Player, Monster }
     public enum DamageType { Generic }
     public enum DamageColorIndex { Default }
@@ -465,7 +465,7 @@ namespace RoR2.Projectile
         public readonly List<FireProjectileInfo> firedProjectiles = new List<FireProjectileInfo>();
 
         public void FireProjectile(GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner, float damage, float force, bool crit,
-            DamageColorIndex damageColorIndex = DamageColorIndex.Default, GameObject target = null, float speedOverride = -1f) =>
+            DamageColorIndex damageColorIndex, GameObject target, float speedOverride) =>
             FireProjectile(new FireProjectileInfo { projectilePrefab = prefab, position = position, rotation = rotation, owner = owner, damage = damage, force = force,
                 crit = crit, damageColorIndex = damageColorIndex, target = target, useSpeedOverride = speedOverride != -1f });
 
