@@ -12,14 +12,12 @@ namespace SaxtonHale
         public static void RegisterArtifacts()
         {
             // The icon sprites come from embedded image resources.
-            ArtifactDef saxtonHaleArtifact = new ArtifactDef
-            {
-                cachedName = "SaxtonHaleArtifact",
-                nameToken = "Saxton Hale Gamemode",
-                descriptionToken = "Play the Saxton Hale gamemode.",
-                smallIconDeselectedSprite = LoadTexture2D(Properties.Resources.SaxtonHaleDisabled),
-                smallIconSelectedSprite = LoadTexture2D(Properties.Resources.SaxtonHaleEnabled)
-            };
+            ArtifactDef saxtonHaleArtifact = ScriptableObject.CreateInstance<ArtifactDef>();
+            saxtonHaleArtifact.cachedName = "SaxtonHaleArtifact";
+            saxtonHaleArtifact.nameToken = "Saxton Hale Gamemode";
+            saxtonHaleArtifact.descriptionToken = "Play the Saxton Hale gamemode.";
+            saxtonHaleArtifact.smallIconDeselectedSprite = LoadTexture2D(Properties.Resources.SaxtonHaleDisabled);
+            saxtonHaleArtifact.smallIconSelectedSprite = LoadTexture2D(Properties.Resources.SaxtonHaleEnabled);
 
             ContentAddition.AddArtifactDef(saxtonHaleArtifact);
             Main.SaxtonHale = saxtonHaleArtifact;

@@ -17,10 +17,11 @@ namespace SaxtonHale
 
                     if (comcommandName.Equals("say", System.StringComparison.OrdinalIgnoreCase))
                     {
-                        // A client that is not the server returns without passing "say" on, so its
-                        // chat message is dropped.
+                        // A client that is not the server passes "say" on without checking it; the
+                        // server checks the commands.
                         if (!NetworkServer.active)
                         {
+                            orig.Invoke(self, sender, comcommandName, list);
                             return;
                         }
 
@@ -31,7 +32,7 @@ namespace SaxtonHale
                         if (text.StartsWith("/where"))
                         {
                             CharacterBody body = sender.networkUser.masterController.master.GetBody();
-                            global::RoR2.Chat.SendBroadcastChat(new Chat.SimpleChatMessage
+                            if (body) global::RoR2.Chat.SendBroadcastChat(new Chat.SimpleChatMessage
                             {
                                 baseToken = body.corePosition.x.ToString() + ", " +
                                 body.corePosition.y.ToString() + ", " +
@@ -42,7 +43,8 @@ namespace SaxtonHale
                         else if (text.StartsWith("/hurtme"))
                         {
                             // Setting health to zero kills the sender's current body for testing.
-                            sender.networkUser.masterController.master.GetBody().healthComponent.health = 0f;
+                            CharacterBody body = sender.networkUser.masterController.master.GetBody();
+                            if (body) body.healthComponent.health = 0f;
                             return;
                         }
                     }

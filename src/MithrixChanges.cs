@@ -120,6 +120,8 @@ namespace SaxtonHale
                     else
                         HoldSkyLeap.duration = defaultDuration;
                 }
+                else
+                    HoldSkyLeap.duration = defaultDuration;
             };
             On.EntityStates.BrotherMonster.ExitSkyLeap.OnEnter += (orig, self) =>
             {
@@ -223,7 +225,7 @@ namespace SaxtonHale
                 if (RoR2.RunArtifactManager.instance.IsArtifactEnabled(Main.SaxtonHale.artifactIndex))
                 {
                     // The phase 3 body is kept from sprinting every frame.
-                    if (self.master.bodyPrefab == BodyCatalog.FindBodyPrefab("BrotherHurtBody"))
+                    if (self.master && self.master.bodyPrefab == BodyCatalog.FindBodyPrefab("BrotherHurtBody"))
                         self.isSprinting = false;
                 }
             };
@@ -340,7 +342,7 @@ namespace SaxtonHale
                 toSpawn.teamIndex = TeamIndex.Monster;
                 toSpawn.bodyPrefab = bodyToSpawn;
 
-                System.Random spawnRand = new System.Random();
+                System.Random spawnRand = new System.Random(UnityEngine.Random.Range(0, int.MaxValue));
                 // Next(-4, 4) gives an offset from -4 to 3 on each horizontal axis around the boss
                 // spawn point.
                 toSpawn.SpawnBody(new Vector3(SaxtonHaleGamemodeLogic.bossPosition.x + spawnRand.Next(-4, 4), SaxtonHaleGamemodeLogic.bossPosition.y, SaxtonHaleGamemodeLogic.bossPosition.z + spawnRand.Next(-4, 4)), SaxtonHaleGamemodeLogic.bossRotation);

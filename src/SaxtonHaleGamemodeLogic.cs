@@ -81,14 +81,15 @@ namespace SaxtonHale
                 {
                     if (SceneManager.GetActiveScene().name == "moon")
                     {
-                        // A new GameObject is created on every call and never destroyed; only its
-                        // transform is used as the spawn point.
+                        // A new GameObject is created on every call and destroyed at the end of the frame;
+                        // the caller reads its transform at once as the spawn point.
                         GameObject spawn = new GameObject();
                         System.Random ran = new System.Random();
                         // ran.Next(-1, 1) returns only -1 or 0, so x and z each shift by at most
                         // one unit below the fixed point, spreading players slightly so they don't
                         // stack.
                         spawn.transform.position = new Vector3(138 + ran.Next(-1,1), 504, -26 + ran.Next(-1, 1));
+                        UnityEngine.Object.Destroy(spawn);
                         return spawn.transform;
                     }
                     else if(SceneManager.GetActiveScene().name == "voidraid")
@@ -96,6 +97,7 @@ namespace SaxtonHale
                         GameObject spawn = new GameObject();
                         System.Random ran = new System.Random();
                         spawn.transform.position = new Vector3(-6.5f + ran.Next(-1, 1), 31, -177 + ran.Next(-1, 1));
+                        UnityEngine.Object.Destroy(spawn);
                         return spawn.transform;
                     }
                 }
@@ -224,7 +226,8 @@ namespace SaxtonHale
                 orig(self, body);
                 if (RunArtifactManager.instance.IsArtifactEnabled(Main.SaxtonHale.artifactIndex))
                 {
-                    if (!NetworkServer.active) return;
+                    // Once the round has ended, later deaths end nothing.
+                    if (!NetworkServer.active || GameOverController.instance) return;
                     // A player boss is a player-controlled master on the Monster team; survivors
                     // are player-controlled masters on the Player team.
                     int bossesRemaining = 0;

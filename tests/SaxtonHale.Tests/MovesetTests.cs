@@ -109,6 +109,7 @@ namespace SaxtonHale.Tests
             body.isSprinting = true;
             body.Update();
             Assert.False(body.isSprinting);
+            new GameObject("Pot").AddComponent<CharacterBody>().Update();
         }
 
         [Fact]

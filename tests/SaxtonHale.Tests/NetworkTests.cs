@@ -60,13 +60,13 @@ namespace SaxtonHale.Tests
         }
 
         [Fact]
-        public void AClientThatIsNotTheServerDropsSay()
+        public void AClientThatIsNotTheServerPassesSayOnUnchecked()
         {
             var sender = Host.NewRound(1)[0];
             NetworkServer.active = false;
-            Host.With(Main.enableDebugCommands, true, () => Run(sender, "say", "hello"));
+            Host.With(Main.enableDebugCommands, true, () => Run(sender, "say", "/where"));
             NetworkServer.active = true;
-            Assert.Empty(Chat.log);
+            Assert.Equal(new[] { "/where" }, Chat.log);
         }
 
         [Fact]

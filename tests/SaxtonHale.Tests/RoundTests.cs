@@ -155,6 +155,12 @@ namespace SaxtonHale.Tests
             var players = Host.NewRound(3);
             var boss = Host.SpawnArenaBoss();
             for (int i = 0; i < 3; i++) Host.Kill(boss);
+            var gameOver = GameOverController.instance;
+            var monster = new GameObject("Monster").AddComponent<CharacterMaster>();
+            monster.bodyPrefab = BodyCatalog.FindBodyPrefab("LemurianBody");
+            monster.SpawnBody(Vector3.zero, Quaternion.identity);
+            Host.Kill(monster);
+            Assert.Same(gameOver, GameOverController.instance);
             Assert.Equal(new[] { "Mithrix has been slain!  The players win!" }, Chat.log);
             Assert.All(players.Where(m => m != boss), m => Assert.True(m.GetBody().HasBuff(RoR2Content.Buffs.HiddenInvincibility)));
             AssertGameOver();
