@@ -16,14 +16,14 @@ namespace SaxtonHale
             saxtonHaleArtifact.cachedName = "SaxtonHaleArtifact";
             saxtonHaleArtifact.nameToken = "Saxton Hale Gamemode";
             saxtonHaleArtifact.descriptionToken = "Play the Saxton Hale gamemode.";
-            saxtonHaleArtifact.smallIconDeselectedSprite = LoadTexture2D(Properties.Resources.SaxtonHaleDisabled);
-            saxtonHaleArtifact.smallIconSelectedSprite = LoadTexture2D(Properties.Resources.SaxtonHaleEnabled);
+            saxtonHaleArtifact.smallIconDeselectedSprite = LoadSprite(Properties.Resources.SaxtonHaleDisabled);
+            saxtonHaleArtifact.smallIconSelectedSprite = LoadSprite(Properties.Resources.SaxtonHaleEnabled);
 
             ContentAddition.AddArtifactDef(saxtonHaleArtifact);
             Main.SaxtonHale = saxtonHaleArtifact;
         }
 
-        private static Sprite LoadTexture2D(byte[] resourceBytes)
+        private static Sprite LoadSprite(byte[] resourceBytes)
         {
             if (resourceBytes == null)
             {

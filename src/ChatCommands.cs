@@ -10,18 +10,18 @@ namespace SaxtonHale
         {
             // The debug commands only apply while the artifact is on and the setting is enabled.
             // Every other command still goes to the original handler.
-            On.RoR2.Console.RunCmd += (orig, self, sender, comcommandName, list) =>
+            On.RoR2.Console.RunCmd += (orig, self, sender, commandName, list) =>
             {
                 if (RunArtifactManager.instance != null && RunArtifactManager.instance.IsArtifactEnabled(Main.SaxtonHale.artifactIndex) && Main.enableDebugCommands.Value)
                 {
 
-                    if (comcommandName.Equals("say", System.StringComparison.OrdinalIgnoreCase))
+                    if (commandName.Equals("say", System.StringComparison.OrdinalIgnoreCase))
                     {
                         // A client that is not the server passes "say" on without checking it; the
                         // server checks the commands.
                         if (!NetworkServer.active)
                         {
-                            orig.Invoke(self, sender, comcommandName, list);
+                            orig.Invoke(self, sender, commandName, list);
                             return;
                         }
 
@@ -48,11 +48,11 @@ namespace SaxtonHale
                             return;
                         }
                     }
-                    orig.Invoke(self, sender, comcommandName, list);
+                    orig.Invoke(self, sender, commandName, list);
                 }
                 else
                 {
-                    orig.Invoke(self, sender, comcommandName, list);
+                    orig.Invoke(self, sender, commandName, list);
                 }
             };
         }

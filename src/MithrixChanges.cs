@@ -79,8 +79,8 @@ namespace SaxtonHale
                                 {
                                     Transform transform = self.FindModelChild(WeaponSlam.muzzleString);
 
-                                    float num = WeaponSlam.waveProjectileArc / (float)WeaponSlam.waveProjectileCount;
-                                    Vector3 vector2 = Vector3.ProjectOnPlane(self.characterDirection.forward, Vector3.up);
+                                    float angleStep = WeaponSlam.waveProjectileArc / (float)WeaponSlam.waveProjectileCount;
+                                    Vector3 direction = Vector3.ProjectOnPlane(self.characterDirection.forward, Vector3.up);
                                     Vector3 position = self.characterBody.footPosition;
                                     if (transform)
                                     {
@@ -91,7 +91,7 @@ namespace SaxtonHale
                                         // Centres the fan on the facing direction by offsetting
                                         // each index by half the count, so the waves fan out on
                                         // both sides of forward.
-                                        Vector3 direction2 = Quaternion.AngleAxis(num * ((float)i - (float)WeaponSlam.waveProjectileCount / 2f), Vector3.up) * vector2;
+                                        Vector3 direction2 = Quaternion.AngleAxis(angleStep * ((float)i - (float)WeaponSlam.waveProjectileCount / 2f), Vector3.up) * direction;
                                         ProjectileManager.instance.FireProjectile(WeaponSlam.waveProjectilePrefab, position, Util.QuaternionSafeLookRotation(direction2), self.gameObject, self.characterBody.damage * WeaponSlam.waveProjectileDamageCoefficient, WeaponSlam.waveProjectileForce, Util.CheckRoll(self.characterBody.crit, self.characterBody.master), global::RoR2.DamageColorIndex.Default, null, -1f);
                                     }
                                     ProjectileManager.instance.FireProjectile(WeaponSlam.pillarProjectilePrefab, position, Quaternion.identity, self.gameObject, self.characterBody.damage * WeaponSlam.pillarDamageCoefficient, 0f, Util.CheckRoll(self.characterBody.crit, self.characterBody.master), global::RoR2.DamageColorIndex.Default, null, -1f);
@@ -185,13 +185,13 @@ namespace SaxtonHale
                             fireProjectileInfo.useSpeedOverride = false;
                             fireProjectileInfo.target = null;
                             fireProjectileInfo.projectilePrefab = FireLunarShards.projectilePrefab;
-                            int num = 0;
-                            while (num < 5)
+                            int shot = 0;
+                            while (shot < 5)
                             {
                                 ProjectileManager.instance.FireProjectile(fireProjectileInfo);
-                                aimRay.direction = Util.ApplySpread(aimRay.direction, 0f, self.maxSpread * (1f + 0.45f * (float)num), self.spreadYawScale * (1f + 0.45f * (float)num), self.spreadPitchScale * (1f + 0.45f * (float)num), 0f, 0f);
+                                aimRay.direction = Util.ApplySpread(aimRay.direction, 0f, self.maxSpread * (1f + 0.45f * (float)shot), self.spreadYawScale * (1f + 0.45f * (float)shot), self.spreadPitchScale * (1f + 0.45f * (float)shot), 0f, 0f);
                                 fireProjectileInfo.rotation = Quaternion.LookRotation(aimRay.direction);
-                                num++;
+                                shot++;
                             }
                         }
                     }
@@ -323,11 +323,11 @@ namespace SaxtonHale
                         outOfLives2.Add(PlayerCharacterMasterController.instances[i].master);
                 }
 
-                System.Random spawnwer = new System.Random();
+                System.Random pickRand = new System.Random();
 
                 if (outOfLives2.Count == 0) break;
 
-                CharacterMaster toSpawn = outOfLives2[spawnwer.Next(0, outOfLives2.Count)];
+                CharacterMaster toSpawn = outOfLives2[pickRand.Next(0, outOfLives2.Count)];
                 toSpawn.DestroyBody();
                 // Copying from a new empty inventory wipes all of the player's items before the
                 // minion items are given.

@@ -231,7 +231,7 @@ namespace SaxtonHale
                     // A player boss is a player-controlled master on the Monster team; survivors
                     // are player-controlled masters on the Player team.
                     int bossesRemaining = 0;
-                    int phasey = 0;
+                    int survivorsAlive = 0;
                     int bossesDead = 0;
                     CharacterMaster lastSurvivor = null;
                     for (int i = 0; i < PlayerCharacterMasterController.instances.Count; i++)
@@ -247,12 +247,12 @@ namespace SaxtonHale
                         if (!PlayerCharacterMasterController.instances[i].master.IsDeadAndOutOfLivesServer() && PlayerCharacterMasterController.instances[i].master.teamIndex == TeamIndex.Player)
                         {
                             lastSurvivor = PlayerCharacterMasterController.instances[i].master;
-                            phasey++;
+                            survivorsAlive++;
                         }
                     }
                     // Survivors win only once the boss is dead and phase is 3; the boss wins when
                     // no survivor is left and a boss is still alive.
-                    if((bossesRemaining == 0 && (bossesDead != 0 && phase == 3)) || (phasey == 0 && bossesRemaining > 0))
+                    if((bossesRemaining == 0 && (bossesDead != 0 && phase == 3)) || (survivorsAlive == 0 && bossesRemaining > 0))
                     {
                         //The run has ended.  If all survivors are dead, Mithrix win, and if mithrix is dead, the survivors win.
 
