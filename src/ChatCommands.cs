@@ -32,7 +32,7 @@ namespace SaxtonHale
                         if (text.StartsWith("/where"))
                         {
                             CharacterBody body = sender.networkUser.masterController.master.GetBody();
-                            if (body) global::RoR2.Chat.SendBroadcastChat(new Chat.SimpleChatMessage
+                            if (body) Chat.SendBroadcastChat(new Chat.SimpleChatMessage
                             {
                                 baseToken = body.corePosition.x.ToString() + ", " +
                                 body.corePosition.y.ToString() + ", " +

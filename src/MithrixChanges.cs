@@ -72,14 +72,14 @@ namespace SaxtonHale
                                     for (int i = 0; i < Main.ballAmount.Value; i++)
                                     {
                                         Vector3 direction2 = Quaternion.AngleAxis(angleStep * i, Vector3.up) * direction;
-                                        ProjectileManager.instance.FireProjectile(FistSlam.waveProjectilePrefab, position, Util.QuaternionSafeLookRotation(direction2), self.gameObject, self.characterBody.damage * ballDamage, FistSlam.waveProjectileForce, Util.CheckRoll(self.characterBody.crit, self.characterBody.master), global::RoR2.DamageColorIndex.Default, null, -1f);
+                                        ProjectileManager.instance.FireProjectile(FistSlam.waveProjectilePrefab, position, Util.QuaternionSafeLookRotation(direction2), self.gameObject, self.characterBody.damage * ballDamage, FistSlam.waveProjectileForce, Util.CheckRoll(self.characterBody.crit, self.characterBody.master), DamageColorIndex.Default, null, -1f);
                                     }
                                 }
                                 if (SaxtonHaleGamemodeLogic.phase == 2)
                                 {
                                     Transform transform = self.FindModelChild(WeaponSlam.muzzleString);
 
-                                    float angleStep = WeaponSlam.waveProjectileArc / (float)WeaponSlam.waveProjectileCount;
+                                    float angleStep = WeaponSlam.waveProjectileArc / WeaponSlam.waveProjectileCount;
                                     Vector3 direction = Vector3.ProjectOnPlane(self.characterDirection.forward, Vector3.up);
                                     Vector3 position = self.characterBody.footPosition;
                                     if (transform)
@@ -91,10 +91,10 @@ namespace SaxtonHale
                                         // Centres the fan on the facing direction by offsetting
                                         // each index by half the count, so the waves fan out on
                                         // both sides of forward.
-                                        Vector3 direction2 = Quaternion.AngleAxis(angleStep * ((float)i - (float)WeaponSlam.waveProjectileCount / 2f), Vector3.up) * direction;
-                                        ProjectileManager.instance.FireProjectile(WeaponSlam.waveProjectilePrefab, position, Util.QuaternionSafeLookRotation(direction2), self.gameObject, self.characterBody.damage * WeaponSlam.waveProjectileDamageCoefficient, WeaponSlam.waveProjectileForce, Util.CheckRoll(self.characterBody.crit, self.characterBody.master), global::RoR2.DamageColorIndex.Default, null, -1f);
+                                        Vector3 direction2 = Quaternion.AngleAxis(angleStep * (i - WeaponSlam.waveProjectileCount / 2f), Vector3.up) * direction;
+                                        ProjectileManager.instance.FireProjectile(WeaponSlam.waveProjectilePrefab, position, Util.QuaternionSafeLookRotation(direction2), self.gameObject, self.characterBody.damage * WeaponSlam.waveProjectileDamageCoefficient, WeaponSlam.waveProjectileForce, Util.CheckRoll(self.characterBody.crit, self.characterBody.master), DamageColorIndex.Default, null, -1f);
                                     }
-                                    ProjectileManager.instance.FireProjectile(WeaponSlam.pillarProjectilePrefab, position, Quaternion.identity, self.gameObject, self.characterBody.damage * WeaponSlam.pillarDamageCoefficient, 0f, Util.CheckRoll(self.characterBody.crit, self.characterBody.master), global::RoR2.DamageColorIndex.Default, null, -1f);
+                                    ProjectileManager.instance.FireProjectile(WeaponSlam.pillarProjectilePrefab, position, Quaternion.identity, self.gameObject, self.characterBody.damage * WeaponSlam.pillarDamageCoefficient, 0f, Util.CheckRoll(self.characterBody.crit, self.characterBody.master), DamageColorIndex.Default, null, -1f);
                                 }
                             }
                     }
@@ -157,18 +157,15 @@ namespace SaxtonHale
                 // the base spread.
                 if (RunArtifactManager.instance.IsArtifactEnabled(Main.SaxtonHale.artifactIndex) && !Main.disableMithrixGameplayChanges.Value)
                 {
-                    bool flag2 = self is FireLunarShardsHurt;
-                    if (flag2)
+                    if (self is FireLunarShardsHurt)
                     {
-                        bool isAuthority = self.isAuthority;
                         // Only the authority fires projectiles, so each client does not add its
                         // own copies.
-                        if (isAuthority)
+                        if (self.isAuthority)
                         {
                             Ray aimRay = self.GetAimRay();
                             Transform transform = self.FindModelChild(FireLunarShards.muzzleString);
-                            bool flag3 = transform;
-                            if (flag3)
+                            if (transform)
                             {
                                 aimRay.origin = transform.position;
                             }
@@ -189,7 +186,7 @@ namespace SaxtonHale
                             while (shot < 5)
                             {
                                 ProjectileManager.instance.FireProjectile(fireProjectileInfo);
-                                aimRay.direction = Util.ApplySpread(aimRay.direction, 0f, self.maxSpread * (1f + 0.45f * (float)shot), self.spreadYawScale * (1f + 0.45f * (float)shot), self.spreadPitchScale * (1f + 0.45f * (float)shot), 0f, 0f);
+                                aimRay.direction = Util.ApplySpread(aimRay.direction, 0f, self.maxSpread * (1f + 0.45f * shot), self.spreadYawScale * (1f + 0.45f * shot), self.spreadPitchScale * (1f + 0.45f * shot), 0f, 0f);
                                 fireProjectileInfo.rotation = Quaternion.LookRotation(aimRay.direction);
                                 shot++;
                             }

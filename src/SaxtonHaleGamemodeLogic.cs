@@ -233,7 +233,6 @@ namespace SaxtonHale
                     int bossesRemaining = 0;
                     int survivorsAlive = 0;
                     int bossesDead = 0;
-                    CharacterMaster lastSurvivor = null;
                     for (int i = 0; i < PlayerCharacterMasterController.instances.Count; i++)
                     {
                         if (!PlayerCharacterMasterController.instances[i].master.IsDeadAndOutOfLivesServer() && PlayerCharacterMasterController.instances[i].master.teamIndex == TeamIndex.Monster)
@@ -246,7 +245,6 @@ namespace SaxtonHale
                         }
                         if (!PlayerCharacterMasterController.instances[i].master.IsDeadAndOutOfLivesServer() && PlayerCharacterMasterController.instances[i].master.teamIndex == TeamIndex.Player)
                         {
-                            lastSurvivor = PlayerCharacterMasterController.instances[i].master;
                             survivorsAlive++;
                         }
                     }

@@ -41,7 +41,6 @@ namespace SaxtonHale
                 GameObject pillars = MithrixChanges.childLoc.FindChild("BlockingPillars").gameObject;
                 if (!pillars) return;
                 pillars.SetActive(true);
-                List<GameObject> subpillars = new List<GameObject>();
                 for (int i = 0; i < pillars.transform.childCount; i++)
                 {
                     pillars.transform.GetChild(i).gameObject.SetActive(true);
